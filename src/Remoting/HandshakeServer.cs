@@ -135,6 +135,8 @@ namespace SSA.Remoting
             hookFactories = new Dictionary<int, HookFactory>();
             _metadata = new Dictionary<string, string>();
             _metadataLocked = new HashSet<string>();
+            _executiveName = Application.ProductName;
+            _executiveVersion = Application.ProductVersion;
             OpenFastPipe();
         }
 
