@@ -1,10 +1,8 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Threading;
-using SSA.CoreLib;
 using Xunit;
 
 namespace SSA.Remoting.Tests
