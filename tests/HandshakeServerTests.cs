@@ -2,7 +2,14 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SSA.Remoting.Tests
@@ -33,6 +40,23 @@ namespace SSA.Remoting.Tests
             Counter made;
             Assert.True(counters.Made.TryDequeue(out made));
             Assert.Equal(1, made.Count);
+
+            // stress tests that ask for their hooks at the same time each get their own address
+            string sleeper = Shared.Script("sleep 1");
+            int[] pids = Enumerable.Range(0, 8).Select(i => Shared.Server.StartStressTest(sleeper, new HookFactory(), Shared.Window, null, new StressControl()).Id).ToArray();
+            Barrier together = new Barrier(pids.Length);
+            Task<string>[] asks = pids.Select(pid => Task.Factory.StartNew(() => { together.SignalAndWait(); return Shared.Server.GetHookFactory(pid); }, TaskCreationOptions.LongRunning)).ToArray();
+            Assert.Equal(pids.Length, asks.Select(ask => ask.Result).Distinct().Count());
+
+            // neither the published port nor the stress test's own channel takes a connection from another machine
+            int ownPort = new Uri(((ChannelDataStore)((TcpChannel)ChannelServices.GetChannel("tcp")).ChannelData).ChannelUris[0]).Port;
+            IPAddress[] outward = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).ToArray();
+            foreach (IPAddress address in outward)
+            {
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(address, Shared.Port));
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(address, ownPort));
+            }
         }
 
         [Fact]
@@ -49,6 +73,12 @@ namespace SSA.Remoting.Tests
                 // let the server take the connection before the next client comes
                 Thread.Sleep(500);
             }
+
+            // a server disposed while it waits for a client takes the failed end of that wait quietly (an exception on the
+            // pipe's thread ends a program, but the test host swallows it, so the test hands the failed wait on itself)
+            DisposedServer disposed = new DisposedServer();
+            disposed.Dispose();
+            disposed.PipeWaitEnded(Task.FromException(new ObjectDisposedException("pipe")));
         }
 
         [Fact]
@@ -113,6 +143,16 @@ namespace SSA.Remoting.Tests
             HandshakeServer server = (HandshakeServer)Shared.Server;
             Assert.NotEqual("", server.GetExecutiveName());
             Assert.NotEqual("", server.GetExecutiveVersion());
+        }
+    }
+
+    class DisposedServer : HandshakeServer
+    {
+        public DisposedServer() : base("SSA_Host2", "DisposedHandshakeServer") { }
+
+        public void PipeWaitEnded(IAsyncResult result)
+        {
+            VerifyConnect(result);
         }
     }
 }

@@ -55,6 +55,7 @@ namespace SSA.Remoting
         private NamedPipeServerStream _fastShakePipe;
         private string _fastPipeName;
         private object pipeLock = new object();
+        private bool _disposed;
 
         private System.Timers.Timer _processWatcher = new System.Timers.Timer();
         private Dictionary<Process, ExitHandler> _fireOnExit = new Dictionary<Process, ExitHandler>();
@@ -178,6 +179,10 @@ namespace SSA.Remoting
         {
             lock (pipeLock)
             {
+                if (_disposed)
+                {
+                    return;
+                }
                 _fastShakePipe.EndWaitForConnection(result);
                 _fastShakePipe.Dispose();
                 OpenFastPipe(5);
@@ -199,12 +204,15 @@ namespace SSA.Remoting
             ret.EnableRaisingEvents = true;
             ret.Exited += new EventHandler(exitHandler.ProcessExited);
 
-            if (hookFactories.ContainsKey(ret.Id))
+            lock (hookFactories)
             {
-                hookFactories.Remove(ret.Id);
-            }
+                if (hookFactories.ContainsKey(ret.Id))
+                {
+                    hookFactories.Remove(ret.Id);
+                }
 
-            hookFactories.Add(ret.Id, remoteHookFactory);
+                hookFactories.Add(ret.Id, remoteHookFactory);
+            }
             return ret;
         }
 
@@ -316,19 +324,22 @@ namespace SSA.Remoting
 
         public string GetHookFactory(int pid)
         {
-            if (hookFactories.ContainsKey(pid))
+            lock (hookFactories)
             {
-                string url;
-                string servicename = "HookFactory" + count.ToString();
-                RemotingServices.Marshal(hookFactories[pid], servicename);
-                hookFactories.Remove(pid);
-                count++;
-                url = GetHookUrl(servicename, count);
-                return url;
-            }
-            else
-            {
-                return string.Empty;
+                if (hookFactories.ContainsKey(pid))
+                {
+                    string url;
+                    string servicename = "HookFactory" + count.ToString();
+                    RemotingServices.Marshal(hookFactories[pid], servicename);
+                    hookFactories.Remove(pid);
+                    count++;
+                    url = GetHookUrl(servicename, count);
+                    return url;
+                }
+                else
+                {
+                    return string.Empty;
+                }
             }
         }
 
@@ -364,9 +375,12 @@ namespace SSA.Remoting
         public List<int> GetPids()
         {
             List<int> pids = new List<int>();
-            foreach (int pid in hookFactories.Keys)
+            lock (hookFactories)
             {
-                pids.Add(pid);
+                foreach (int pid in hookFactories.Keys)
+                {
+                    pids.Add(pid);
+                }
             }
 
             return pids;
@@ -374,9 +388,13 @@ namespace SSA.Remoting
 
         public override void Dispose()
         {
-            if (_fastShakePipe != null)
+            lock (pipeLock)
             {
-                _fastShakePipe.Dispose();
+                _disposed = true;
+                if (_fastShakePipe != null)
+                {
+                    _fastShakePipe.Dispose();
+                }
             }
         }
     }

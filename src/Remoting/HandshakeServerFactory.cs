@@ -24,6 +24,7 @@ namespace SSA.Remoting
             BinaryClientFormatterSinkProvider clientSinkProvider = new BinaryClientFormatterSinkProvider();
             BinaryServerFormatterSinkProvider serverSinkProvider = new BinaryServerFormatterSinkProvider();
             serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
+            props["rejectRemoteRequests"] = true;
             IChannel chan = new TcpChannel(props, clientSinkProvider, serverSinkProvider);
             ChannelServices.RegisterChannel(chan, false);
             return (IHandshakeServer)Activator.GetObject(typeof(HandshakeServer), url);
@@ -42,6 +43,7 @@ namespace SSA.Remoting
             serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
             props["name"] = "HandshakeChannel";
             props["port"] = port;
+            props["rejectRemoteRequests"] = true;
 
             HandshakeServer hs = new HandshakeServer("SSA_Host1");
 

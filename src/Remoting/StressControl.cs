@@ -56,7 +56,10 @@ namespace SSA.Remoting
         public void Dispose()
         {
             Tag = null;
-            Hooks.Dispose();
+            if (Hooks != null)
+            {
+                Hooks.Dispose();
+            }
             Hooks = null;
             StressProcess = null;
         }
