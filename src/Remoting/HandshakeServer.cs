@@ -328,13 +328,11 @@ namespace SSA.Remoting
             {
                 if (hookFactories.ContainsKey(pid))
                 {
-                    string url;
                     string servicename = "HookFactory" + count.ToString();
                     RemotingServices.Marshal(hookFactories[pid], servicename);
                     hookFactories.Remove(pid);
                     count++;
-                    url = GetHookUrl(servicename, count);
-                    return url;
+                    return GetHookUrl(servicename, count);
                 }
                 else
                 {
@@ -351,12 +349,8 @@ namespace SSA.Remoting
         /// <returns>url used for hooking the hook factory across the remoting boundary</returns>
         private string GetHookUrl(string hookname, int count)
         {
-            string url;
-
             int port = Convert.ToInt32(GetConfigService().GetConfig("SSAGlobals").GetValue("HookFactoryTcpPort"));
-            url = string.Format("tcp://{0}:{1}/{2}", "localhost", port, hookname);
-
-            return url;
+            return string.Format("tcp://{0}:{1}/{2}", "localhost", port, hookname);
         }
 
         private IConfigurationService GetConfigService()
